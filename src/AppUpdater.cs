@@ -502,7 +502,7 @@ namespace AutoUpdate
 
                 for (int i = 0; i < arrFiles.Length; ++i)
                 {
-                    String[] fs = arrFiles[i].Split('\\');
+                    String[] fs = arrFiles[i].Split('\\', '/');
 
                     //对自己的处理
                     if (new System.IO.FileInfo(Application.ExecutablePath).Name.ToLower() == fs[fs.Length - 1].ToLower())
@@ -527,7 +527,7 @@ namespace AutoUpdate
 
                 for (int i = 0; i < arrDirectories.Length; ++i)
                 {
-                    String[] ds = arrDirectories[i].Split('\\');
+                    String[] ds = arrDirectories[i].Split('\\', '/');
                     CopyDirectoryFiles(arrDirectories[i], destPath + "\\" + ds[ds.Length - 1]);
                 }
 
@@ -681,7 +681,7 @@ namespace AutoUpdate
                 shortcut.TargetPath = InstallPath + "\\AutoUpdate.exe";
                 shortcut.WorkingDirectory = InstallPath;
                 shortcut.WindowStyle = 1;
-                shortcut.Description = ServerConfigXml.GetNodeValue("AutoUpdater/Description");
+                shortcut.Description = ServerConfigXml.GetNodeValue("AutoUpdater/Updater/Description");
                 shortcut.IconLocation = InstallPath + "\\" + MainAppFile + ",0";
                 shortcut.Save();
             }
