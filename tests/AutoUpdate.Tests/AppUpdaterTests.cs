@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -10,29 +9,39 @@ using Xunit;
 
 namespace AutoUpdate.Tests
 {
-    // 同一个类里的测试依次运行：一个测试假装客户端正在运行时，不会影响别的测试
+    // 每个测试一个临时目录：install 放程序，server 由本机的更新服务器提供，home 是快捷方式所在的 HOME。
+    // 同一个类里的测试依次运行，假装正在运行的客户端不会影响别的测试。
     public class AppUpdaterTests
     {
         static readonly String BinDir = AppDomain.CurrentDomain.BaseDirectory;
+        readonly String root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        readonly String install, server, url;
+
+        public AppUpdaterTests()
+        {
+            install = Directory.CreateDirectory(Path.Combine(root, "install")).FullName;
+            server = Directory.CreateDirectory(Path.Combine(root, "server")).FullName;
+            Directory.CreateDirectory(Path.Combine(root, "home"));
+            foreach (String file in new[] { "AutoUpdate.exe", "Interop.IWshRuntimeLibrary.dll", "libshfolder.so", "AutoUpdate.Tests.exe" })
+            {
+                File.Copy(Path.Combine(BinDir, file), Path.Combine(install, file));
+            }
+            url = Serve(server);
+        }
 
         [Fact]
         public void UpdateCopiesChangedFilesAndStartsClient()
         {
-            String root = NewInstall();
-            String install = Path.Combine(root, "install");
-            String url = Serve(Path.Combine(root, "server"));
-            File.Copy(Path.Combine(BinDir, "Client.exe"), Path.Combine(root, "server", "Client.exe"));
-            Directory.CreateDirectory(Path.Combine(root, "server", "sub"));
-            File.WriteAllText(Path.Combine(root, "server", "sub", "b.txt"), "新文件");
-            File.WriteAllText(Path.Combine(root, "server", "same.txt"), "服务器");
+            File.Copy(Path.Combine(BinDir, "Client.exe"), Path.Combine(server, "Client.exe"));
+            Directory.CreateDirectory(Path.Combine(server, "sub"));
+            File.WriteAllText(Path.Combine(server, "sub", "b.txt"), "新文件");
+            File.WriteAllText(Path.Combine(server, "same.txt"), "服务器");
             File.WriteAllText(Path.Combine(install, "same.txt"), "本地");
-            String serverList = UpdateList(new[] { url }, "", "Client.exe=2", @"sub\b.txt=1", "same.txt=1");
-            File.WriteAllText(Path.Combine(root, "server", "UpdateList.xml"), serverList);
-            File.WriteAllText(Path.Combine(install, "UpdateList.xml"), UpdateList(new[] { ClosedUrl(), url }, "", "Client.exe=1", "same.txt=1"));
+            String serverList = WriteLists("", new[] { ClosedUrl(), url }, "Client.exe=1", "same.txt=1", "|", "Client.exe=2", @"sub\b.txt=1", "same.txt=1");
             File.Copy("/bin/sleep", Path.Combine(install, "lis.client.messageclient.exe"));
-            Process messageClient = Process.Start(new ProcessStartInfo(Path.Combine(install, "lis.client.messageclient.exe"), "60") { UseShellExecute = false });
+            Process messageClient = Start(Path.Combine(install, "lis.client.messageclient.exe"));
 
-            RunUpdater(root, "参数1");
+            Run("AutoUpdate.exe 参数1");
 
             Assert.True(messageClient.WaitForExit(5000));
             Assert.Equal("新文件", File.ReadAllText(Path.Combine(install, "sub", "b.txt")));
@@ -44,31 +53,25 @@ namespace AutoUpdate.Tests
         [Fact]
         public void NoServerLogsAndStartsClientAsItIs()
         {
-            String root = NewInstall();
-            String install = Path.Combine(root, "install");
             File.Copy(Path.Combine(BinDir, "Client.exe"), Path.Combine(install, "Client.exe"));
-            File.WriteAllText(Path.Combine(install, "UpdateList.xml"), UpdateList(new[] { ClosedUrl(), ClosedUrl() }, "", "Client.exe=1"));
+            WriteLists("", new[] { ClosedUrl(), ClosedUrl() }, "Client.exe=1");
 
-            RunUpdater(root, "");
+            Run("AutoUpdate.exe");
 
-            Assert.Contains("下载更新配置文件", ReadLog(install));
+            Assert.Contains("下载更新配置文件", ReadLog());
             Assert.Contains("已启动", WaitForFile(Path.Combine(install, "Client.log")));
-            Assert.False(Directory.Exists(Path.Combine(install, "Temp")) && Directory.GetFiles(Path.Combine(install, "Temp")).Length > 0);
+            Assert.Empty(Directory.GetFiles(Path.Combine(install, "Temp")));
         }
 
         [Fact]
         public void RunningClientIsNotStartedAgain()
         {
-            String root = NewInstall();
-            String install = Path.Combine(root, "install");
-            String url = Serve(Path.Combine(root, "server"));
             File.Copy(Path.Combine(BinDir, "Client.exe"), Path.Combine(install, "Client.exe"));
-            File.WriteAllText(Path.Combine(root, "server", "UpdateList.xml"), UpdateList(new[] { url }, ""));
-            File.WriteAllText(Path.Combine(install, "UpdateList.xml"), UpdateList(new[] { url }, ""));
+            WriteLists("", new[] { url });
             File.Copy("/bin/sleep", Path.Combine(root, "Client.exe"));
-            using (Process runningClient = Process.Start(new ProcessStartInfo(Path.Combine(root, "Client.exe"), "60") { UseShellExecute = false }))
+            using (Process runningClient = Start(Path.Combine(root, "Client.exe")))
             {
-                RunUpdater(root, "");
+                Run("AutoUpdate.exe");
                 Thread.Sleep(3000);
                 runningClient.Kill();
             }
@@ -79,17 +82,12 @@ namespace AutoUpdate.Tests
         [Fact]
         public void ShortcutsPointAtInstalledUpdater()
         {
-            String root = NewInstall();
-            String install = Path.Combine(root, "install");
-            String url = Serve(Path.Combine(root, "server"));
-            File.WriteAllText(Path.Combine(root, "server", "a.txt"), "a");
-            File.WriteAllText(Path.Combine(root, "server", "UpdateList.xml"),
-                UpdateList(new[] { url }, @"<DesktopName>桌面</DesktopName><StartmenuName>菜单\程序</StartmenuName>", "a.txt=1"));
-            File.WriteAllText(Path.Combine(install, "UpdateList.xml"), UpdateList(new[] { url }, ""));
+            File.WriteAllText(Path.Combine(server, "a.txt"), "a");
+            WriteLists(@"<DesktopName>桌面</DesktopName><StartmenuName>菜单\程序</StartmenuName>", new[] { url }, "|", "a.txt=1");
 
-            RunUpdater(root, "");
+            Run("AutoUpdate.exe");
 
-            foreach (String shortcut in new[] { @"Desktop/桌面.lnk", @"Programs/菜单/程序.lnk", @"Startup/桌面.lnk" })
+            foreach (String shortcut in new[] { "Desktop/桌面.lnk", "Programs/菜单/程序.lnk", "Startup/桌面.lnk" })
             {
                 String[] lines = File.ReadAllLines(Path.Combine(root, "home", shortcut));
                 Assert.Equal(install + "\\AutoUpdate.exe", lines[0]);
@@ -100,33 +98,28 @@ namespace AutoUpdate.Tests
         [Fact]
         public void DownloadKeepsToTempAndSkipsBadFiles()
         {
-            String root = NewInstall();
-            String install = Path.Combine(root, "install");
-            String url = Serve(Path.Combine(root, "server"));
-            File.WriteAllText(Path.Combine(root, "server", "ok.txt"), "ok");
-            File.WriteAllText(Path.Combine(root, "server", "UpdateList.xml"), UpdateList(new[] { url }, "", @"..\x.txt=1", "missing.txt=1", "ok.txt=1", "ok.txt=2"));
-            File.WriteAllText(Path.Combine(install, "UpdateList.xml"), UpdateList(new[] { url }, ""));
+            File.WriteAllText(Path.Combine(server, "ok.txt"), "ok");
+            WriteLists("", new[] { url }, "|", @"..\x.txt=1", "missing.txt=1", "ok.txt=1", "ok.txt=2");
 
-            Assert.Equal(@"3 错误:..\x.txt 完成:ok.txt 结束", Run(root, "AutoUpdate.Tests.exe download"));
+            Assert.Equal(@"3 错误:..\x.txt 完成:ok.txt 结束", Run("AutoUpdate.Tests.exe download"));
 
             Assert.False(File.Exists(Path.Combine(install, "x.txt")));
             Assert.Equal("ok", File.ReadAllText(Path.Combine(install, "Temp", "ok.txt")));
-            Assert.Contains("(404) Not Found", ReadLog(install));
+            Assert.Contains("(404) Not Found", ReadLog());
         }
 
         [Fact]
         public void IniConfigReadsSettingOrDefault()
         {
-            String root = NewInstall();
-            String iniFile = Path.Combine(root, "install", "Config.ini");
+            String iniFile = Path.Combine(install, "Config.ini");
             File.WriteAllText(iniFile, "[Other]\r\nKey=false\r\n[Setting]\r\nNoticFourceUpdate = False\r\n");
-            Assert.Equal("False", Run(root, "AutoUpdate.Tests.exe ini Setting NoticFourceUpdate"));
-            Assert.Equal("True", Run(root, "AutoUpdate.Tests.exe ini Setting Key"));
+            Assert.Equal("False", Run("AutoUpdate.Tests.exe ini Setting NoticFourceUpdate"));
+            Assert.Equal("True", Run("AutoUpdate.Tests.exe ini Setting Key"));
             File.Delete(iniFile);
-            Assert.Equal("True", Run(root, "AutoUpdate.Tests.exe ini Setting NoticFourceUpdate"));
+            Assert.Equal("True", Run("AutoUpdate.Tests.exe ini Setting NoticFourceUpdate"));
         }
 
-        // 在安装目录中运行的测试程序：在本进程中订阅 AppUpdater 的事件并下载，或读取 Config.ini
+        // 复制到安装目录后运行的测试程序：在本进程中订阅 AppUpdater 的事件并下载，或读取 Config.ini
         static void Main(String[] args)
         {
             if (args[0] == "ini")
@@ -142,37 +135,27 @@ namespace AutoUpdate.Tests
             appUpdater.DownloadUpdateFiles();
         }
 
-        static String UpdateList(String[] urls, String application, params String[] files)
+        // 文件写成 "名称=Hash"："|" 之前的进本地列表，之后的进服务器列表（没有 "|" 时两边相同）；返回服务器列表
+        String WriteLists(String application, String[] urls, params String[] files)
+        {
+            int split = Array.IndexOf(files, "|");
+            String serverList = UpdateList(application, urls, files.Skip(split + 1));
+            File.WriteAllText(Path.Combine(server, "UpdateList.xml"), serverList);
+            File.WriteAllText(Path.Combine(install, "UpdateList.xml"), UpdateList(application, urls, split < 0 ? files : files.Take(split)));
+            return serverList;
+        }
+
+        static String UpdateList(String application, String[] urls, System.Collections.Generic.IEnumerable<String> files)
         {
             return "<AutoUpdater><Updater>" + String.Concat(urls.Select(url => "<Url>" + url + "</Url>")) + "<Description>说明</Description></Updater>"
                 + "<Application><EntryPoint>Client.exe</EntryPoint>" + application + "</Application><Files>"
                 + String.Concat(files.Select(file => "<File Name=\"" + file.Split('=')[0] + "\" Hash=\"" + file.Split('=')[1] + "\" />")) + "</Files></AutoUpdater>";
         }
 
-        // 临时目录：install 放程序，server 是更新服务器的目录，home 是快捷方式所在的 HOME
-        static String NewInstall()
-        {
-            String root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            foreach (String folder in new[] { "install", "server", "home" })
-            {
-                Directory.CreateDirectory(Path.Combine(root, folder));
-            }
-            foreach (String file in new[] { "AutoUpdate.exe", "Interop.IWshRuntimeLibrary.dll", "libshfolder.so", "AutoUpdate.Tests.exe" })
-            {
-                File.Copy(Path.Combine(BinDir, file), Path.Combine(root, "install", file));
-            }
-            return root;
-        }
-
-        static void RunUpdater(String root, String arg)
-        {
-            Run(root, "AutoUpdate.exe " + arg);
-        }
-
         // 在安装目录中用 mono 运行，HOME 指向临时目录；返回标准输出
-        static String Run(String root, String arguments)
+        String Run(String arguments)
         {
-            ProcessStartInfo startInfo = new ProcessStartInfo("mono", arguments) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Path.Combine(root, "install") };
+            ProcessStartInfo startInfo = new ProcessStartInfo("mono", arguments) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = install };
             startInfo.EnvironmentVariables["HOME"] = Path.Combine(root, "home");
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (Process process = Process.Start(startInfo))
@@ -184,11 +167,17 @@ namespace AutoUpdate.Tests
             }
         }
 
+        // 以假名运行 sleep：进程名取自文件名
+        static Process Start(String fakeExe)
+        {
+            return Process.Start(new ProcessStartInfo(fakeExe, "60") { UseShellExecute = false });
+        }
+
         static String Serve(String folder)
         {
-            int port = FreePort();
+            String prefix = "http://127.0.0.1:" + FreePort();
             HttpListener listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Prefixes.Add(prefix + "/");
             listener.Start();
             new Thread(() =>
             {
@@ -209,7 +198,7 @@ namespace AutoUpdate.Tests
                     context.Response.Close();
                 }
             }) { IsBackground = true }.Start();
-            return "http://127.0.0.1:" + port;
+            return prefix;
         }
 
         static String ClosedUrl()
@@ -236,9 +225,9 @@ namespace AutoUpdate.Tests
             return File.ReadAllText(path);
         }
 
-        static String ReadLog(String folder)
+        String ReadLog()
         {
-            return String.Concat(Directory.GetFiles(Path.Combine(folder, "Log")).Select(File.ReadAllText));
+            return String.Concat(Directory.GetFiles(Path.Combine(install, "Log")).Select(File.ReadAllText));
         }
     }
 }
