@@ -376,6 +376,7 @@ namespace AutoUpdate
                 catch(Exception ex)
                 {
                     lib.Logger.Logger.WriteException(this.GetType().Name, "DownloadUpdateFiles() 285", ex.ToString());
+                    OnDownloadError(filename, downUrl, TempUpdatePath + filename, 0, ex.Message);
                     continue;
                 }
 
@@ -387,6 +388,15 @@ namespace AutoUpdate
                 {
                     Stream stream = response.GetResponseStream();
                     StreamReader sr = new StreamReader(stream);
+
+                    if (fileTotalSize < 0)
+                    {//服务器没有给出文件长度时，先读完整个文件
+                        MemoryStream memoryStream = new MemoryStream();
+                        stream.CopyTo(memoryStream);
+                        memoryStream.Position = 0;
+                        stream = memoryStream;
+                        fileTotalSize = memoryStream.Length;
+                    }
 
                     Byte[] btArr = new Byte[fileTotalSize];
 
@@ -417,25 +427,34 @@ namespace AutoUpdate
                         OnDownloadFileProgress(filename, downUrl, TempUpdatePath + filename, currentDownSize, strPercent);
                     }
 
+                    if (intSize > 0)
+                    {
+                        throw new IOException("连接中断，文件没有下载完整：" + filename);
+                    }
+
                     //保存文件
                     String localFileName = TempUpdatePath + filename;
 
                     //如果目录不存在则创建
                     this.CreateDirtory(localFileName);
 
-                    FileStream fileStream = new FileStream(localFileName, FileMode.OpenOrCreate, FileAccess.Write);
-
-                    fileStream.Write(btArr, 0, btArr.Length);
+                    using (FileStream fileStream = new FileStream(localFileName, FileMode.OpenOrCreate, FileAccess.Write))
+                    {
+                        fileStream.Write(btArr, 0, btArr.Length);
+                    }
 
                     stream.Close();
                     sr.Close();
-                    fileStream.Close();
 
                     OnEndDownload(filename, downUrl, TempUpdatePath + filename, fileTotalSize, string.Empty);
                 }
-                catch (WebException ex)
+                catch (Exception ex)
                 {
                     OnDownloadError(filename, downUrl, TempUpdatePath + filename, fileTotalSize, ex.Message);
+                }
+                finally
+                {
+                    response.Close();
                 }
             }
 

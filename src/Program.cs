@@ -5,7 +5,7 @@ namespace AutoUpdate
     static class Program
     {
         /// <summary>
-        /// 检测更新，下载并覆盖到安装目录，创建快捷方式，最后启动客户端
+        /// 检测更新，下载并（全部下载成功时）覆盖到安装目录，创建快捷方式，最后启动客户端
         /// </summary>
         [STAThread]
         static void Main(string[] args)
@@ -18,8 +18,13 @@ namespace AutoUpdate
 
             if (appUpdater.CheckForUpdate() > 0)
             {
+                bool downloadFailed = false;
+                appUpdater.DownloadFileError += (fileName, serverFilePath, localFilePath, size, message) => downloadFailed = true;
                 appUpdater.DownloadUpdateFiles();
-                AppUpdater.CopyDirectoryFiles(appUpdater.TempUpdatePath, appUpdater.InstallPath);
+                if (!downloadFailed)
+                {//有文件没下载成功时不覆盖安装目录，下次启动重新更新
+                    AppUpdater.CopyDirectoryFiles(appUpdater.TempUpdatePath, appUpdater.InstallPath);
+                }
 
                 if (appUpdater.ServerConfigXml.GetNodeValue("AutoUpdater/Application/DesktopName") != String.Empty)
                 {

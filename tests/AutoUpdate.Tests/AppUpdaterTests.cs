@@ -98,14 +98,24 @@ namespace AutoUpdate.Tests
         [Fact]
         public void DownloadKeepsToTempAndSkipsBadFiles()
         {
-            File.WriteAllText(Path.Combine(server, "ok.txt"), "ok");
-            WriteLists("", new[] { url }, "|", @"..\x.txt=1", "missing.txt=1", "ok.txt=1", "ok.txt=2");
+            foreach (String file in new[] { "ok.txt", "nolength.txt", "short.txt" })
+            {
+                File.WriteAllText(Path.Combine(server, file), file);
+            }
+            String serverList = WriteLists("", new[] { url }, "|", @"..\x.txt=1", "missing.txt=1", "nolength.txt=1", "short.txt=1", "ok.txt=1", "ok.txt=2");
 
-            Assert.Equal(@"3 错误:..\x.txt 完成:ok.txt 结束", Run("AutoUpdate.Tests.exe download"));
+            Assert.Equal(@"5 错误:..\x.txt 错误:missing.txt 完成:nolength.txt 错误:short.txt 完成:ok.txt 结束", Run("AutoUpdate.Tests.exe download"));
 
             Assert.False(File.Exists(Path.Combine(install, "x.txt")));
-            Assert.Equal("ok", File.ReadAllText(Path.Combine(install, "Temp", "ok.txt")));
+            Assert.Equal("ok.txt", File.ReadAllText(Path.Combine(install, "Temp", "ok.txt")));
+            Assert.Equal("nolength.txt", File.ReadAllText(Path.Combine(install, "Temp", "nolength.txt")));
+            Assert.False(File.Exists(Path.Combine(install, "Temp", "short.txt")));
             Assert.Contains("(404) Not Found", ReadLog());
+
+            // 有文件没下载成功时，程序不把 Temp\ 复制到安装目录，列表也不换
+            Run("AutoUpdate.exe");
+            Assert.False(File.Exists(Path.Combine(install, "ok.txt")));
+            Assert.NotEqual(serverList, File.ReadAllText(Path.Combine(install, "UpdateList.xml")));
         }
 
         [Fact]
@@ -173,6 +183,7 @@ namespace AutoUpdate.Tests
             return Process.Start(new ProcessStartInfo(fakeExe, "60") { UseShellExecute = false });
         }
 
+        // 本机的更新服务器：nolength.txt 不给长度，short.txt 给的长度比内容多一个字节，发完内容就断开
         static String Serve(String folder)
         {
             String prefix = "http://127.0.0.1:" + FreePort();
@@ -188,8 +199,16 @@ namespace AutoUpdate.Tests
                     if (File.Exists(file))
                     {
                         byte[] content = File.ReadAllBytes(file);
-                        context.Response.ContentLength64 = content.Length;
+                        if (!file.EndsWith("nolength.txt"))
+                        {
+                            context.Response.ContentLength64 = content.Length + (file.EndsWith("short.txt") ? 1 : 0);
+                        }
                         context.Response.OutputStream.Write(content, 0, content.Length);
+                        if (file.EndsWith("short.txt"))
+                        {
+                            context.Response.Abort();
+                            continue;
+                        }
                     }
                     else
                     {
