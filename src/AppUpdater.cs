@@ -178,7 +178,6 @@ namespace AutoUpdate
 
                 #region 关闭客户端消息任务进程
                 Process[] arrPro = System.Diagnostics.Process.GetProcesses();
-                List<Process> existsProcesses = new List<Process>();//存放正在运行的所有进程
                 foreach (Process proc in arrPro)
                 {
                     if (proc.ProcessName.ToLower() == "lis.client.messageclient")//查找客户端消息任务进程
@@ -276,8 +275,6 @@ namespace AutoUpdate
 
             try
             {
-                System.Net.WebRequest webReq = System.Net.WebRequest.Create(url);
-
                 System.Net.WebClient webClient = new System.Net.WebClient();
                 webClient.Proxy = null;
                 webClient.DownloadFile(url + "/UpdateList.xml", serverXmlFile);
@@ -352,8 +349,6 @@ namespace AutoUpdate
                 }
             }
 
-            WebClient webClient = new WebClient();
-
             foreach (UpdateFileInfo updateFileInfo in this.FilesToUpdate)
             {                    
                 String filename = updateFileInfo.FileName;
@@ -387,7 +382,6 @@ namespace AutoUpdate
                 try
                 {
                     Stream stream = response.GetResponseStream();
-                    StreamReader sr = new StreamReader(stream);
 
                     if (fileTotalSize < 0)
                     {//服务器没有给出文件长度时，先读完整个文件
@@ -444,7 +438,6 @@ namespace AutoUpdate
                     }
 
                     stream.Close();
-                    sr.Close();
 
                     OnEndDownload(filename, downUrl, TempUpdatePath + filename, fileTotalSize, string.Empty);
                 }
