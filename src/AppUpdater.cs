@@ -623,7 +623,7 @@ namespace AutoUpdate
                 IWshRuntimeLibrary.WshShell WshUtility = new IWshRuntimeLibrary.WshShellClass();
                 String desktopName = ServerConfigXml.GetNodeValue("AutoUpdater/Application/DesktopName");
                 String desktopPath = GetAllUsersDesktopFolderPath();
-                IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)((IWshRuntimeLibrary.IWshShell3)WshUtility).CreateShortcut(desktopPath + "\\" + desktopName + ".lnk");
+                IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)WshUtility.CreateShortcut(desktopPath + "\\" + desktopName + ".lnk");
 
                 shortcut.TargetPath = InstallPath + "\\AutoUpdate.exe";
                 shortcut.WorkingDirectory = InstallPath;
@@ -661,7 +661,7 @@ namespace AutoUpdate
 
                 String startmenuPath = GetAllUsersStartMenuFolderPath() + "\\" + startmenuflder;
                 DirectoryInfo di = Directory.CreateDirectory(startmenuPath);//若不存在则创建文件夹
-                IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)((IWshRuntimeLibrary.IWshShell3)WshUtility).CreateShortcut(di.FullName + "\\" + startmenuItemName + ".lnk");
+                IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)WshUtility.CreateShortcut(di.FullName + "\\" + startmenuItemName + ".lnk");
 
                 shortcut.TargetPath = InstallPath + "\\AutoUpdate.exe";
                 shortcut.WorkingDirectory = InstallPath;
@@ -688,7 +688,7 @@ namespace AutoUpdate
                 IWshRuntimeLibrary.WshShell WshUtility = new IWshRuntimeLibrary.WshShellClass();
                 String desktopName = ServerConfigXml.GetNodeValue("AutoUpdater/Application/DesktopName");
                 String startupPath = GetAllUsersStartupFolderPath();
-                IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)((IWshRuntimeLibrary.IWshShell3)WshUtility).CreateShortcut(startupPath + "\\" + desktopName + ".lnk");
+                IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)WshUtility.CreateShortcut(startupPath + "\\" + desktopName + ".lnk");
 
                 shortcut.TargetPath = InstallPath + "\\AutoUpdate.exe";
                 shortcut.WorkingDirectory = InstallPath;
