@@ -111,13 +111,13 @@ namespace AutoUpdate
                 NotDeleteFiles = ServerConfigXml.GetNodeValue("AutoUpdater/Application/NotDeleteFiles");
 
                 XmlNodeList serverNodeList = ServerConfigXml.GetNodeList("AutoUpdater/Files");
-                XmlNodeList locatNodeList = LocalConfigXml.GetNodeList("AutoUpdater/Files");
+                XmlNodeList localNodeList = LocalConfigXml.GetNodeList("AutoUpdater/Files");
 
                 ArrayList arrList = new ArrayList();
-                for (int i = 0; i < locatNodeList.Count; ++i)
+                for (int i = 0; i < localNodeList.Count; ++i)
                 {
-                    String fileName = locatNodeList.Item(i).Attributes["Name"].Value.Trim();
-                    String hashCode = locatNodeList.Item(i).Attributes["Hash"].Value.Trim();
+                    String fileName = localNodeList.Item(i).Attributes["Name"].Value.Trim();
+                    String hashCode = localNodeList.Item(i).Attributes["Hash"].Value.Trim();
                     arrList.Add(fileName);
                     arrList.Add(hashCode);
                 }
@@ -196,17 +196,17 @@ namespace AutoUpdate
 
                 foreach (FileInfo file in fileInfos)
                 {
-                    bool bExit = false;
+                    bool bExist = false;
                     for (int i = 0; i < serverNodeList.Count; ++i)
                     {
                         if (serverNodeList.Item(i).Attributes["Name"].Value.Trim() == file.Name)
                         {
-                            bExit = true;
+                            bExist = true;
                             break;
                         }
                     }
 
-                    if (!bExit)
+                    if (!bExist)
                     {
                         try
                         {
@@ -652,14 +652,14 @@ namespace AutoUpdate
 
                 //处理快捷方式生成到文件夹处理
                 String[] arrStrNames = startmenuName.Split('\\');
-                String startmenuflder = null;
+                String startmenuFolder = null;
                 String startmenuItemName = arrStrNames[arrStrNames.Length - 1];
                 if (arrStrNames.Length > 1)
                 {
-                    startmenuflder = startmenuName.Substring(0, startmenuName.LastIndexOf('\\'));
+                    startmenuFolder = startmenuName.Substring(0, startmenuName.LastIndexOf('\\'));
                 }
 
-                String startmenuPath = GetAllUsersStartMenuFolderPath() + "\\" + startmenuflder;
+                String startmenuPath = GetAllUsersStartMenuFolderPath() + "\\" + startmenuFolder;
                 DirectoryInfo di = Directory.CreateDirectory(startmenuPath);//若不存在则创建文件夹
                 IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)WshUtility.CreateShortcut(di.FullName + "\\" + startmenuItemName + ".lnk");
 
